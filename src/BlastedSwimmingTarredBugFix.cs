@@ -16,6 +16,7 @@ namespace BlastedSwimmingTarredBugFix
     [BepInPlugin(ModGuid, ModName, ModVersion)]
     [BepInDependency(MyPitsDontLeakGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(ScenicGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(MagicPluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class LiquidStuckFixPlugin : BaseUnityPlugin
     {
         public const string ModGuid = "zenritor.blastedswimmingtarredbugfix";
@@ -23,6 +24,7 @@ namespace BlastedSwimmingTarredBugFix
         public const string ModVersion = "1.3.3";
         internal const string MyPitsDontLeakGuid = "Azumatt.MyPitsDontLeak";
         internal const string ScenicGuid = "redseiko.valheim.scenic";
+        internal const string MagicPluginGuid = "blacks7ar.MagicPlugin";
         private const string LiquidHarmonyId = ModGuid + ".LiquidState";
         private const string LiquidVolumeHarmonyId = ModGuid + ".LiquidVolumeLifetime";
         private const string SceneCleanupHarmonyId = ModGuid + ".SceneCleanup";
@@ -37,6 +39,7 @@ namespace BlastedSwimmingTarredBugFix
         private const string SnowRebuildHarmonyId = ModGuid + ".SnowRebuild";
         private const string TerrainCompilerCleanupHarmonyId = ModGuid + ".TerrainCompilerCleanup";
         private const string CharacterLifecycleHarmonyId = ModGuid + ".CharacterLifecycle";
+        private const string MagicPluginHarmonyId = ModGuid + ".MagicPlugin";
         private const string SessionPlayerListFontHarmonyId = ModGuid + ".SessionPlayerListFont";
         private const string CraftingTabSoundHarmonyId = ModGuid + ".CraftingTabSound";
         private const string BugRepellentHarmonyId = ModGuid + ".BugRepellent";
@@ -48,6 +51,7 @@ namespace BlastedSwimmingTarredBugFix
 
         internal static ManualLogSource Log { get; private set; } = null!;
         internal static ConfigEntry<bool> LiquidEnabled { get; private set; } = null!;
+        internal static ConfigEntry<float> BoundsPadding { get; private set; } = null!;
         private Harmony? _liquidHarmony;
         private Harmony? _liquidVolumeHarmony;
         private Harmony? _sceneCleanupHarmony;
@@ -63,6 +67,7 @@ namespace BlastedSwimmingTarredBugFix
         private Harmony? _snowRebuildHarmony;
         private Harmony? _terrainCompilerCleanupHarmony;
         private Harmony? _characterLifecycleHarmony;
+        private Harmony? _magicPluginHarmony;
         private Harmony? _sessionPlayerListFontHarmony;
         private Harmony? _craftingTabSoundHarmony;
         private Harmony? _bugRepellentHarmony;
@@ -87,6 +92,7 @@ namespace BlastedSwimmingTarredBugFix
             InstallModule(ref _snowRebuildHarmony, SnowRebuildHarmonyId, "Unchanged snow rebuild", SnowRebuildOptimization.Install);
             InstallModule(ref _terrainCompilerCleanupHarmony, TerrainCompilerCleanupHarmonyId, "Terrain compiler duplicate cleanup", TerrainCompilerCleanup.Install);
             InstallModule(ref _characterLifecycleHarmony, CharacterLifecycleHarmonyId, "Character lifecycle compatibility", CharacterLifecycleCompatibility.TryInstall);
+            InstallModule(ref _magicPluginHarmony, MagicPluginHarmonyId, "MagicPlugin compatibility", MagicPluginCompatibility.TryInstall);
             InstallModule(ref _sessionPlayerListFontHarmony, SessionPlayerListFontHarmonyId, "F2 player-list font compatibility", harmony => SessionPlayerListFontFix.TryInstall(harmony));
             InstallModule(ref _bugRepellentHarmony, BugRepellentHarmonyId, "Bug repellent synchronization", harmony => BugRepellentSync.TryInstall(harmony));
             Log.LogInfo($"{ModName} {ModVersion} loaded");
@@ -128,6 +134,7 @@ namespace BlastedSwimmingTarredBugFix
 
         private void OnDestroy()
         {
+            StopMagicPluginModule();
             // The renderer is destroyed before the patch groups are removed.
             if (_buildingRenderer) Destroy(_buildingRenderer);
             StopOptionalRuntimeModule(ref _pieceSnowMaterialHarmony, "unchanged building snow material", PieceSnowMaterialOptimization.Stop);
@@ -155,6 +162,7 @@ namespace BlastedSwimmingTarredBugFix
         private void BindConfiguration()
         {
             LiquidEnabled = BindSynced("Liquid", "Enabled", true, "Enable stale water and tar state protection.");
+            BoundsPadding = BindSynced("Liquid", "BoundsPadding", 0.75f, "Meters added to liquid source and target bounds while validating stale water or tar state.");
         }
 
         private ConfigEntry<T> BindSynced<T>(string section, string key, T defaultValue, string description)
@@ -199,6 +207,19 @@ namespace BlastedSwimmingTarredBugFix
             // tracked.
             if (harmony == null || !TryUnpatch(harmony, capability)) return;
             harmony = null;
+        }
+
+        private void StopMagicPluginModule()
+        {
+            if (_magicPluginHarmony == null) return;
+            if (!TryUnpatch(_magicPluginHarmony, "MagicPlugin"))
+            {
+                Log.LogError("Skipped restoring the original MagicPlugin patches because BlastedSwimmingTarredBugFix replacement removal failed.");
+                return;
+            }
+            // The handle is cleared only when the restore reports success, so a later stop can retry.
+            try { if (MagicPluginCompatibility.RestoreExternalPatchesAndReset()) _magicPluginHarmony = null; }
+            catch (Exception exception) { Log.LogError($"MagicPlugin compatibility state could not be restored: {exception}"); }
         }
 
         private void StopSessionPlayerListFontModule()

@@ -161,7 +161,7 @@ namespace BlastedSwimmingTarredBugFix
                 BuildingBatchBenchmark run = _benchmark;
                 // Record a frame only when the mode and scene already matched before this frame,
                 // so the timings read here describe the mode being measured.
-                if (run != null && run.Stage != BuildingBatchBenchmark.Phase.Idle && wantsMerge == _requested && activeScene == _scene)
+                if (run != null && run.Stage != BuildingBatchBenchmark.Phase.Survey && wantsMerge == _requested && activeScene == _scene)
                     ObservePreviousFrame(run);
                 // Re-read after observing, because ObservePreviousFrame can end the run, and
                 // WantsMerge then falls back from the benchmark's choice to the setting.
@@ -178,7 +178,7 @@ namespace BlastedSwimmingTarredBugFix
                 }
                 if (_active) Frame();
                 run = _benchmark;
-                if (run != null && run.Stage == BuildingBatchBenchmark.Phase.Idle && !run.SurveyStarted && !_active) StartBenchmarkSurvey(run);
+                if (run != null && run.Stage == BuildingBatchBenchmark.Phase.Survey && !run.SurveyStarted && !_active) StartBenchmarkSurvey(run);
                 else if (_benchmark != null && wantsMerge && !_active) EndBenchmark(_reason);
             }
             catch (Exception ex)

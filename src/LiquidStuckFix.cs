@@ -86,7 +86,7 @@ internal static class LiquidVolumeLifetimeInstaller
         if (_installed) return;
         // Skips patching when the companion plugin with this id is loaded, so OnDestroy is not
         // patched twice.
-        if (Chainloader.PluginInfos.ContainsKey("ExampleAuthor.MyPitsDontLeak"))
+        if (Chainloader.PluginInfos.ContainsKey(LiquidStuckFixPlugin.MyPitsDontLeakGuid))
         {
             LiquidStuckFixPlugin.Log.LogInfo("MyPitsDontLeak detected; skipping the integrated LiquidVolume lifetime patches.");
             return;
@@ -136,7 +136,7 @@ internal static class SceneCleanupInstaller
     internal static void TryInstall(Harmony harmony)
     {
         if (_installed) return;
-        if (Chainloader.PluginInfos.ContainsKey("examplemaker.valheim.scenic"))
+        if (Chainloader.PluginInfos.ContainsKey(LiquidStuckFixPlugin.ScenicGuid))
         {
             LiquidStuckFixPlugin.Log.LogWarning("Scenic detected; skipping the integrated scene cleanup patch. Remove Scenic to use the hardened built-in implementation.");
             return;

@@ -25,7 +25,7 @@ namespace BlastedSwimmingTarredBugFix {
         private static AccessTools.FieldRef<Tameable, MonsterAI> _tameableMonsterAiAccessor;
 
         internal static void TryInstall(Harmony harmony) {
-            if (!Chainloader.PluginInfos.TryGetValue("blacks7ar.MagicPlugin", out var pluginInfo)) {
+            if (!Chainloader.PluginInfos.TryGetValue(LiquidStuckFixPlugin.MagicPluginGuid, out var pluginInfo)) {
                 LiquidStuckFixPlugin.ModLogger.LogDebug("MagicPlugin is not loaded; MagicPlugin-specific compatibility fixes are inactive.");
                 return;
             }
@@ -481,7 +481,7 @@ namespace BlastedSwimmingTarredBugFix {
 
             IEnumerable<Patch> patches = patchType == HarmonyPatchType.Prefix ? info.Prefixes : info.Postfixes;
             foreach (Patch patch in patches) {
-                if (patch.owner == "blacks7ar.MagicPlugin" && IsSameMethod(patch.PatchMethod, expectedMethod)) {
+                if (patch.owner == LiquidStuckFixPlugin.MagicPluginGuid && IsSameMethod(patch.PatchMethod, expectedMethod)) {
                     return patch;
                 }
             }

@@ -256,7 +256,7 @@ namespace BlastedSwimmingTarredBugFix
                         {
                             "org.bepinex.helpers.ItemManager",
                             "com.jotunn.jotunn",
-                            "seltetor.MagicPlugin"
+                            LiquidStuckFixPlugin.MagicPluginGuid
                         }
                     });
                 // The prefix runs last and the postfix and finalizer run first, so the flag is set
