@@ -56,15 +56,16 @@ internal static class BuildingMaterialOverrides
         }
     }
 
-    // True only while the patched methods carry exactly this mod's patches and nothing else.
+    // True only while the patched methods carry exactly this mod's patches and nothing else; the updater's one postfix is
+    // the renderer's MaterialApplied, added under the same id, which sets no property block.
     private static bool KnownWritePath()
     {
         // A prefix, transpiler or any other patch on these three methods could change what reaches
         // the renderer, so the recorded values would no longer be known.
-        if (_container is not { prefixes: [var containerPrefix], postfixes: [], finalizers: [var containerFinalizer], transpilers: [], ilmanipulators: [] } ||
+        if (_container is not { prefixes: [var containerPrefix], postfixes: [var containerPostfix], finalizers: [var containerFinalizer], transpilers: [], ilmanipulators: [] } ||
             _setter is not { prefixes: [], postfixes: [var setterPostfix], finalizers: [], transpilers: [], ilmanipulators: [] } ||
             _publicSetter is not { prefixes: [], postfixes: [], finalizers: [], transpilers: [], ilmanipulators: [] }) return false;
-        return containerPrefix.owner == _owner &&
+        return containerPrefix.owner == _owner && containerPostfix.owner == _owner &&
             containerFinalizer.owner == _owner &&
             setterPostfix.owner == _owner;
     }
