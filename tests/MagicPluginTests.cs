@@ -94,7 +94,7 @@ public class MagicPluginTests
     }
 
     [Fact]
-    public void LaunchEffectIsLocalOnTheOwnerAndRecreatedByThePeerFromTheMark()
+    public void CosmeticEffectsAreLocalOnTheOwnerAndRecreatedByThePeerFromTheMark()
     {
         using PluginHost host = LoadAfterMagicPlugin();
         PluginHost.AddWorld();
@@ -114,5 +114,20 @@ public class MagicPluginTests
         EngineLoop.RunFrame();
         Assert.Equal(2, Launches().Length);
         Assert.All(Launches(), view => Assert.Null(view.GetZDO()));
+
+        // An iceblock its owner marked, as the peer gets it: when its ZDO is destroyed, the peer replays both
+        // destroyed effects locally.
+        ZDO marked = Object.Instantiate(ZNetScene.instance.GetPrefab("BMP_ArcticStaff_Iceblocker")).GetComponent<ZNetView>().GetZDO();
+        ZDO copy = ZDOMan.instance.CreateNewZDO(marked.GetPosition(), marked.GetPrefab());
+        copy.SetOwner(2L);
+        package = new ZPackage();
+        marked.Serialize(package);
+        copy.Deserialize(package);
+        EngineLoop.RunFrame();
+        ZDOMan.instance.DestroyZDO(copy);
+        ZNetView[] destroyedEffects = Object.FindObjectsOfType<ZNetView>()
+            .Where(view => view.name.StartsWith("BMP_Vfx_ArcticStaff_Iceblocker_Destroyed") || view.name.StartsWith("BMP_Sfx_ArcticStaff_Ice_Destroyed")).ToArray();
+        Assert.Equal(2, destroyedEffects.Length);
+        Assert.All(destroyedEffects, view => Assert.Null(view.GetZDO()));
     }
 }

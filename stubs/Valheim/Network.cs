@@ -121,9 +121,10 @@ public class ZDOMan
 
     public void DestroyZDO(ZDO zdo)
     {
-        if (!m_objectsByID.Remove(zdo.m_uid)) return;
-        RemoveFromSector(zdo, new ZoneSystem.SectorIndex(zdo.GetSector()));
+        if (GetZDO(zdo.m_uid) != zdo) return;
         if (ZNetScene.instance) ZNetScene.instance.OnZDODestroyed(zdo);
+        m_objectsByID.Remove(zdo.m_uid);
+        RemoveFromSector(zdo, new ZoneSystem.SectorIndex(zdo.GetSector()));
     }
 
     private List<ZDO> Sector(Vector2s sector)
