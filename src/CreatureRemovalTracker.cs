@@ -56,7 +56,7 @@ internal static class CreatureRemovalTracker
         foreach (Character character in Gone)
         {
             try { RepairCharacterReferences(character); }
-            catch (Exception exception) { LiquidStuckFixPlugin.ModLogger.LogWarning($"Failed to repair a removed character: {exception.Message}"); }
+            catch (Exception exception) { LiquidStuckFixPlugin.ModLogger.LogWarning($"Failed to repair a removed character: {exception}"); }
             finally { Pending.Remove(character); }
         }
         Gone.Clear();

@@ -98,6 +98,24 @@ public class BuildingRenderTests
     }
 
     [Fact]
+    public void MergedPieceBreaksIntoFragmentsOnlyWhileItsVisibilityStandInIsSeen()
+    {
+        using var host = new PluginHost();
+        List<WearNTear> pieces = Scene(8);
+        // The proxy draws the merged pieces, so their own renderers stay culled; each has a stand-in, culled too.
+        MeshRenderer[] StandIns() => Resources.FindObjectsOfTypeAll<MeshRenderer>().Where(r => r && r.name == "Blasted fragment visibility").ToArray();
+        int Fragments() => Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g && g.name == "new" && !g.transform.parent);
+        Assert.Equal(8, StandIns().Length);
+        pieces[0].RPC_CreateFragments(0L);
+        Assert.Equal(0, Fragments());
+
+        EngineLoop.RunFrames(30);
+        Array.ForEach(StandIns(), r => r.SetVisible(true));
+        pieces[1].RPC_CreateFragments(0L);
+        Assert.Equal(1, Fragments());
+    }
+
+    [Fact]
     public void BenchmarkMeasuresOffOnOffThenClearsItsOption()
     {
         using var host = new PluginHost();

@@ -53,7 +53,22 @@ public class PluginLifecycleTests
             string[] patched = PluginHost.OwnedPatches();
             Assert.Contains("Character.SetLiquidLevel", patched);
             Assert.Contains("ConnectPanel.Start", patched);
-            Assert.True(host.Manager.GetComponent<BuildingBatchRenderer>());
+            var renderer = host.Manager.GetComponent<BuildingBatchRenderer>();
+            Assert.True(renderer);
+
+            // In a world the renderer starts its session; it is disabled and enabled with the plugin.
+            const string session = "zenritor.blastedswimmingtarredbugfix.ClientBuildingRendering";
+            PluginHost.AddWorld();
+            new GameObject("Player", typeof(ZNetView), typeof(Player));
+            EngineLoop.RunFrame();
+            Assert.True(HarmonyLib.Harmony.HasAnyPatches(session));
+            host.Plugin.enabled = false;
+            Assert.False(renderer.enabled);
+            Assert.False(HarmonyLib.Harmony.HasAnyPatches(session));
+            host.Plugin.enabled = true;
+            EngineLoop.RunFrame();
+            Assert.True(renderer.enabled);
+            Assert.True(HarmonyLib.Harmony.HasAnyPatches(session));
         }
         Assert.Empty(PluginHost.OwnedPatches());
     }

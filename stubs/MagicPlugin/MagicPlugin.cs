@@ -1,7 +1,7 @@
 // Stands in for MagicPlugin, another mod that the plugin adapts to: its plugin class with its settings, its staffs
-// with their projectiles and effects (registered with the networked scene when it wakes), and its two patches, on
-// Attack.FireProjectileBurst and Player.TeleportTo, applied under its own Harmony id when it loads. Only what
-// MagicPluginCompatibility and MagicPluginCosmeticZdoPrevention look up.
+// with their projectiles and effects (registered with the networked scene when it wakes), and its three patches, on
+// Attack.FireProjectileBurst, Player.TeleportTo and ZNetScene.Awake, applied under its own Harmony id when it loads.
+// Only what MagicPluginCompatibility and MagicPluginCosmeticZdoPrevention look up.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
