@@ -24,9 +24,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public class PluginInfo
@@ -63,15 +61,14 @@ namespace BepInEx.Configuration
 {
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(string section, string key, string description) { Section = section; Key = key; Description = description; }
-        public string Section { get; }
+        protected ConfigEntryBase(string key, string description) { Key = key; Description = description; }
         public string Key { get; }
         public string Description { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        public ConfigEntry(string section, string key, T defaultValue, string description) : base(section, key, description) => Value = defaultValue;
+        public ConfigEntry(string key, T defaultValue, string description) : base(key, description) => Value = defaultValue;
         public T Value { get; set; }
     }
 
@@ -82,7 +79,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             if (_entries.TryGetValue((section, key), out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(key, defaultValue, description);
             _entries[(section, key)] = entry;
             return entry;
         }

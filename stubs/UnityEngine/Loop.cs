@@ -67,18 +67,12 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
     }
 
     public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_seconds;
-        public WaitForSeconds(float seconds) => m_seconds = seconds;
-    }
 
     // A running coroutine: a stack of enumerators (a yielded IEnumerator runs nested), resumed once a frame.
     public sealed class Coroutine : YieldInstruction
@@ -87,7 +81,6 @@ namespace UnityEngine
         private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         private readonly int m_frame;
         private object m_wait;
-        private float m_until;
         internal bool m_done;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
@@ -101,7 +94,7 @@ namespace UnityEngine
         {
             if (m_done || m_frame == Time.frameCount) return;
             if (!m_owner || !m_owner.m_go.activeInHierarchy) { m_done = true; return; }
-            if (m_wait is Coroutine other && !other.m_done || m_wait is WaitForSeconds && Time.time < m_until) return;
+            if (m_wait is Coroutine other && !other.m_done) return;
             Advance();
         }
 
@@ -116,7 +109,6 @@ namespace UnityEngine
                 if (!more) { m_stack.Pop(); continue; }
                 m_wait = top.Current;
                 if (m_wait is IEnumerator nested) { m_stack.Push(nested); continue; }
-                if (m_wait is WaitForSeconds w) m_until = Time.time + w.m_seconds;
                 return;
             }
             m_done = true;
@@ -127,14 +119,12 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message);
-        public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         private static void Write(LogType type, object message)
         {
             string text = message?.ToString() ?? "Null";
-            (type == LogType.Log ? Console.Out : Console.Error).WriteLine(text);
+            Console.Error.WriteLine(text);
             Application.Raise(text, (message as Exception)?.StackTrace ?? "", type);
         }
     }
@@ -147,7 +137,6 @@ namespace UnityEngine
         // A client with a graphics device, focused, not in batch mode; the host may change these.
         public static bool isBatchMode { get; set; }
         public static bool isFocused { get; set; } = true;
-        public static bool isPlaying => true;
     }
 
     public class SystemInfo
@@ -170,14 +159,6 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) => m_Type1 = requiredComponent2;
-    }
 
     [Flags]
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }

@@ -7,17 +7,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    public class AudioClip : Object { }
-    public class AudioSource : Behaviour
-    {
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
-    }
+    public class AudioSource : Behaviour { }
     public class ParticleSystem : Component { }
     public class ParticleSystemRenderer : Renderer { }
     public class Light : Behaviour { }
@@ -33,8 +23,6 @@ namespace UnityEngine.Events
     {
         [NonSerialized] private readonly List<UnityAction> m_calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
-        public void RemoveAllListeners() => m_calls.Clear();
         public void Invoke() { foreach (UnityAction call in m_calls.ToArray()) call(); }
     }
 }
@@ -89,7 +77,6 @@ namespace Unity.Collections
         public int Length => Items.Length;
         public T this[int index] { get => Items[index]; set => Items[index] = value; }
         private T[] Items => m_buffer == null || m_buffer.disposed ? throw new ObjectDisposedException("The NativeArray has been deallocated, it is not allowed to access it") : m_buffer.items;
-        public T[] ToArray() => (T[])Items.Clone();
         public void Dispose()
         {
             if (m_buffer == null) throw new InvalidOperationException("The NativeArray can not be Disposed because it was not allocated with a valid allocator.");
@@ -120,12 +107,9 @@ namespace Unity.Profiling
     {
         public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default) => default;
         public bool Valid => false;
-        public bool IsRunning => false;
         public int Count => 0;
         public long LastValue => 0;
-        public long CurrentValue => 0;
         public void Start() { }
-        public void Stop() { }
         public void Dispose() { }
     }
 }

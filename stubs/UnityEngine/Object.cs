@@ -35,7 +35,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) { if (Alive(obj) && !obj.m_dying) obj.DestroyNow(); }
         public static void Destroy(Object obj, float t) { if (t > 0f) EngineLoop.DestroyLater(obj, Time.time + t); else Destroy(obj); }
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
         public static void DontDestroyOnLoad(Object target) { }
         internal virtual void DestroyNow() => MarkDestroyed();
         internal void MarkDestroyed() { m_dying = m_destroyed = true; s_live.Remove(this); }
@@ -209,9 +208,6 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             if (m_destroyed) throw Missing(this);
-            foreach (RequireComponent r in componentType.GetCustomAttributes<RequireComponent>(true))
-                foreach (Type required in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (required != null && GetComponent(required) is null) AddComponent(required);
             Component c = AddNew(componentType);
             (c as Behaviour)?.Refresh();
             return c;
@@ -268,12 +264,6 @@ namespace UnityEngine
             return null;
         }
         public T GetComponentInParent<T>(bool includeInactive = false) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = m_transform; t is not null; t = t.m_parent) if (includeInactive || t.m_go.activeInHierarchy) t.m_go.Collect(list, true, false);
-            return list.ToArray();
-        }
 
         private void Collect<T>(List<T> results, bool includeInactive, bool children)
         {
@@ -315,7 +305,6 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(List<T> results) => gameObject.GetComponentsInChildren(results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => gameObject.GetComponentsInChildren(includeInactive, result);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -421,7 +410,6 @@ namespace UnityEngine
             return coroutine;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) routine.m_done = true; }
-        public void StopAllCoroutines() => StopRoutines();
         internal override void StopRoutines() { foreach (Coroutine c in EngineLoop.s_routines) if (c.m_owner == this) c.m_done = true; }
     }
 

@@ -15,7 +15,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         // World-space box; empty for a disabled collider or an inactive object, as in the engine.
         public Bounds bounds => enabled && m_go.activeInHierarchy ? Shape.Transformed(transform.localToWorldMatrix) : default;
         internal virtual Bounds Shape => default;
@@ -27,13 +26,6 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         internal override Bounds Shape => new Bounds(center, size);
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override Bounds Shape => new Bounds(center, Vector3.one * (radius * 2f));
     }
 
     public class CapsuleCollider : Collider
@@ -56,9 +48,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
     }
 
     public class Physics
@@ -103,7 +92,6 @@ namespace UnityEngine
         public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
         public static int GetMask(params string[] layerNames)
         {
@@ -126,22 +114,18 @@ namespace UnityEngine
         private readonly ContactPoint[] m_contacts;
         public Collision() : this(Array.Empty<ContactPoint>()) { }
         // Host side: a collision with these contacts, against a collider.
-        public Collision(ContactPoint[] contacts, Collider collider = null, Vector3 relativeVelocity = default)
+        public Collision(ContactPoint[] contacts, Collider collider = null)
         {
             m_contacts = (ContactPoint[])contacts.Clone();
             this.collider = collider;
-            this.relativeVelocity = relativeVelocity;
         }
         public Collider collider { get; }
         public GameObject gameObject => collider ? collider.gameObject : null;
         public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
-        public Vector3 relativeVelocity { get; }
         // A fresh copy on every read, as the engine's.
         public ContactPoint[] contacts { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => (ContactPoint[])m_contacts.Clone(); }
         public int contactCount => m_contacts.Length;
         public ContactPoint GetContact(int index) => m_contacts[index];
-        public int GetContacts(ContactPoint[] contacts) { int n = Math.Min(contacts.Length, m_contacts.Length); Array.Copy(m_contacts, contacts, n); return n; }
     }
 
     public struct RaycastHit

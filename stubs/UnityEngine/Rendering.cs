@@ -30,8 +30,6 @@ namespace UnityEngine
         // A set value is kept until reset; otherwise the local bounds carried to world space.
         public Bounds bounds { get => m_bounds ?? localBounds.Transformed(localToWorldMatrix); set => m_bounds = value; }
         public Bounds localBounds { get => m_localBounds ?? MeshBounds; set => m_localBounds = value; }
-        public void ResetBounds() => m_bounds = null;
-        public void ResetLocalBounds() => m_localBounds = null;
         internal virtual Bounds MeshBounds => default;
 
         public Material sharedMaterial
@@ -72,7 +70,6 @@ namespace UnityEngine
         public Transform probeAnchor { get; set; }
         public GameObject lightProbeProxyVolumeOverride { get; set; }
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
     }
 
     public class MeshRenderer : Renderer
@@ -95,8 +92,7 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        private Vector3[] m_vertices = Array.Empty<Vector3>(), m_normals = Array.Empty<Vector3>();
-        private Vector2[] m_uv = Array.Empty<Vector2>();
+        private Vector3[] m_vertices = Array.Empty<Vector3>();
         private int[][] m_indices = Array.Empty<int[]>();
         private MeshTopology[] m_topology = Array.Empty<MeshTopology>();
         private bool m_readable = true;
@@ -107,8 +103,6 @@ namespace UnityEngine
         public bool isReadable => m_readable;
         public int vertexCount => m_vertices.Length;
         public Vector3[] vertices { get => Read(m_vertices, "vertices"); set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
-        public Vector3[] normals { get => Read(m_normals, "normals"); set => m_normals = (Vector3[])value.Clone(); }
-        public Vector2[] uv { get => Read(m_uv, "uv"); set => m_uv = (Vector2[])value.Clone(); }
         public int[] triangles
         {
             get => m_readable ? Enumerable.Range(0, subMeshCount).Where(i => m_topology[i] == MeshTopology.Triangles).SelectMany(i => m_indices[i]).ToArray() : Read(Array.Empty<int>(), "triangles");
@@ -133,23 +127,18 @@ namespace UnityEngine
             return Array.Empty<T>();
         }
 
-        public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh)
         {
             if (submesh < 0 || submesh >= subMeshCount) throw new IndexOutOfRangeException("Failed setting triangles. Submesh index is out of bounds.");
             m_indices[submesh] = (int[])indices.Clone();
             m_topology[submesh] = topology;
         }
-        public int[] GetIndices(int submesh) => Read(m_indices[submesh], "indices");
-        public int[] GetTriangles(int submesh) => GetIndices(submesh);
         public uint GetIndexCount(int submesh) => (uint)m_indices[submesh].Length;
         public MeshTopology GetTopology(int submesh) => m_topology[submesh];
         public VertexAttributeDescriptor[] GetVertexAttributes()
         {
             var attributes = new List<VertexAttributeDescriptor>();
             if (m_vertices.Length > 0) attributes.Add(new VertexAttributeDescriptor(VertexAttribute.Position));
-            if (m_normals.Length > 0) attributes.Add(new VertexAttributeDescriptor(VertexAttribute.Normal));
-            if (m_uv.Length > 0) attributes.Add(new VertexAttributeDescriptor(VertexAttribute.TexCoord0, dimension: 2));
             return attributes.ToArray();
         }
         public void RecalculateBounds()
@@ -160,17 +149,14 @@ namespace UnityEngine
             bounds = b;
         }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) m_readable = false; }
-        public void Clear() { m_vertices = m_normals = Array.Empty<Vector3>(); m_uv = Array.Empty<Vector2>(); subMeshCount = 0; bounds = default; }
+        public void Clear() { m_vertices = Array.Empty<Vector3>(); subMeshCount = 0; bounds = default; }
 
         // Vertices of every instance are appended (carried by its matrix when useMatrices); the chosen submesh's
         // indices become one merged submesh, or one submesh per instance.
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true, bool hasLightmapData = false)
         {
             var vertices = new List<Vector3>();
-            var normals = new List<Vector3>();
-            var uv = new List<Vector2>();
             var submeshes = new List<(int[], MeshTopology)>();
-            bool withNormals = true, withUv = true;
             foreach (CombineInstance instance in combine)
             {
                 Mesh mesh = instance.mesh;
@@ -179,10 +165,6 @@ namespace UnityEngine
                 Matrix4x4 matrix = useMatrices ? instance.transform : Matrix4x4.identity;
                 int offset = vertices.Count;
                 vertices.AddRange(mesh.m_vertices.Select(matrix.MultiplyPoint3x4));
-                withNormals &= mesh.m_normals.Length == mesh.m_vertices.Length;
-                withUv &= mesh.m_uv.Length == mesh.m_vertices.Length;
-                if (withNormals) normals.AddRange(mesh.m_normals.Select(n => matrix.MultiplyVector(n).normalized));
-                if (withUv) uv.AddRange(mesh.m_uv);
                 submeshes.Add((mesh.m_indices[instance.subMeshIndex].Select(i => i + offset).ToArray(), mesh.m_topology[instance.subMeshIndex]));
             }
             if (indexFormat == IndexFormat.UInt16 && vertices.Count > ushort.MaxValue)
@@ -192,8 +174,6 @@ namespace UnityEngine
             }
             Clear();
             m_vertices = vertices.ToArray();
-            if (withNormals) m_normals = normals.ToArray();
-            if (withUv) m_uv = uv.ToArray();
             if (mergeSubMeshes)
             {
                 subMeshCount = 1;
@@ -259,7 +239,6 @@ namespace UnityEngine
         // -1 stands for the shader's queue.
         public int renderQueue { get => m_renderQueue >= 0 ? m_renderQueue : shader ? shader.renderQueue : (int)RenderQueue.Geometry; set => m_renderQueue = value; }
         public bool enableInstancing { get; set; }
-        public string[] shaderKeywords { get => m_keywords.ToArray(); set => m_keywords = new HashSet<string>(value); }
         public bool HasProperty(int nameID) => m_floats.ContainsKey(nameID) || m_vectors.ContainsKey(nameID);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => m_floats.TryGetValue(nameID, out float value) ? value : 0f;
@@ -268,16 +247,7 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public int GetInt(string name) => (int)GetFloat(name);
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public Vector4 GetVector(int nameID) => m_vectors.TryGetValue(nameID, out Vector4 value) ? value : default;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public void SetVector(int nameID, Vector4 value) => m_vectors[nameID] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Color GetColor(string name) => GetVector(name);
-        public void SetColor(string name, Color value) => SetVector(name, value);
-        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
-        public void SetOverrideTag(string tag, string val) { if (string.IsNullOrEmpty(val)) m_tags.Remove(tag); else m_tags[tag] = val; }
         public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) => m_tags.TryGetValue(tag, out string value) ? value : defaultValue;
     }
@@ -299,8 +269,6 @@ namespace UnityEngine
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public void SetVector(int nameID, Vector4 value) => m_vectors[nameID] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => SetVector(nameID, value);
-        public void SetColor(string name, Color value) => SetVector(name, value);
         internal MaterialPropertyBlock Copy() { var copy = new MaterialPropertyBlock(); copy.CopyFrom(this); return copy; }
         internal void CopyFrom(MaterialPropertyBlock other)
         {
@@ -331,7 +299,6 @@ namespace UnityEngine
         public float size { get; set; } = 1f;
         public Vector3 localReferencePoint { get; set; }
         public LODFadeMode fadeMode { get; set; }
-        public bool animateCrossFading { get; set; }
         public int lodCount => m_lods.Length;
         // Copies both ways, renderer arrays included, as the engine does.
         public LOD[] GetLODs() => Copy(m_lods);
@@ -349,7 +316,6 @@ namespace UnityEngine
         internal override void Teardown() { base.Teardown(); s_cameras.Remove(this); }
 
         public static Camera main => s_cameras.FirstOrDefault(c => c.m_running && c.cameraType == CameraType.Game);
-        public static Camera[] allCameras => s_cameras.Where(c => c.m_running).ToArray();
         public CameraType cameraType { get; set; } = CameraType.Game;
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
@@ -376,7 +342,6 @@ namespace UnityEngine
         }
     }
 
-    public class Texture : Object { }
     public class Sprite : Object { }
 }
 

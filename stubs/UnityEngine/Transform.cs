@@ -21,9 +21,6 @@ namespace UnityEngine
         public Transform GetChild(int index) => m_children[index];
         private List<Transform> Siblings => m_parent?.m_children ?? s_roots;
         public int GetSiblingIndex() => Siblings.IndexOf(this);
-        public void SetSiblingIndex(int index) { List<Transform> s = Siblings; s.Remove(this); s.Insert(Mathf.Clamp(index, 0, s.Count), this); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
         // A name, or a path of names separated by '/', below this transform.
@@ -86,7 +83,6 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -96,7 +92,6 @@ namespace UnityEngine
                 return m_parent is null ? local : m_parent.localToWorldMatrix * local;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 TransformPoint(Vector3 position)
         {
@@ -108,8 +103,6 @@ namespace UnityEngine
             Vector3 p = Quaternion.Inverse(m_rotation) * ((m_parent is null ? position : m_parent.InverseTransformPoint(position)) - m_position);
             return new Vector3(p.x / m_scale.x, p.y / m_scale.y, p.z / m_scale.z);
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
     }
 }
 
@@ -129,14 +122,12 @@ namespace UnityEngine.SceneManagement
         public override int GetHashCode() => m_Handle;
     }
 
-    // Every GameObject starts in the active scene; CreateScene makes more.
+    // Every GameObject starts in the active scene.
     public static class SceneManager
     {
         internal static readonly List<string> s_names = new List<string> { null, "Main" };
         private static Scene s_active = new Scene { m_Handle = 1 };
         public static Scene GetActiveScene() => s_active;
-        public static bool SetActiveScene(Scene scene) { if (!scene.IsValid()) return false; s_active = scene; return true; }
-        public static Scene CreateScene(string sceneName) { s_names.Add(sceneName); return new Scene { m_Handle = s_names.Count - 1 }; }
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             if (!go) throw new ArgumentException("The GameObject is null.");

@@ -350,7 +350,6 @@ public class Tameable : MonoBehaviour
     public MonsterAI m_monsterAI;
 
     public void Awake() { m_character = GetComponent<Character>(); m_monsterAI = GetComponent<MonsterAI>(); }
-    public bool IsTamed() => m_character && m_character.IsTamed();
 }
 
 // Health bars of the characters near the player.

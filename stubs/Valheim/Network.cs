@@ -41,7 +41,6 @@ public class ZDO
     public bool Created { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
     public bool Distant { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
     public uint DataRevision { get; private set; }
-    public byte TempRemoveEarmark { get; set; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetDistant(bool distant) => Distant = distant;
@@ -186,15 +185,13 @@ public struct SimulationDistance
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance { get; private set; }
-    public bool m_isServer = true, m_isDedicated;
+    public bool m_isDedicated;
     public Vector3 m_referencePosition;
     public SimulationDistance m_simulationDistance = new SimulationDistance(2, 4);
 
     public void Awake() { instance = this; new ZDOMan(1); }
     public void OnDestroy() { if (instance != this) return; instance = null; ZDOMan.instance?.ShutDown(); }
-    public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_isDedicated;
-    public long GetUID() => ZDOMan.instance.GetSessionID();
     public Vector3 GetReferencePosition() => Player.m_localPlayer ? Player.m_localPlayer.transform.position : m_referencePosition;
     public SimulationDistance GetSyncedSimulationDistance() => m_simulationDistance;
 }

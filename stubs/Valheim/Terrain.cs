@@ -94,8 +94,6 @@ public class TerrainModifier : MonoBehaviour
 
 public class TerrainOp : MonoBehaviour
 {
-    public Settings m_settings = new Settings();
-
     public class Settings
     {
         public bool m_level, m_raise, m_smooth, m_paintCleared;
