@@ -346,10 +346,9 @@ public class MonsterAI : BaseAI
 
 public class Tameable : MonoBehaviour
 {
-    public Character m_character;
     public MonsterAI m_monsterAI;
 
-    public void Awake() { m_character = GetComponent<Character>(); m_monsterAI = GetComponent<MonsterAI>(); }
+    public void Awake() => m_monsterAI = GetComponent<MonsterAI>();
 }
 
 // Health bars of the characters near the player.
