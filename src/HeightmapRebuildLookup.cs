@@ -49,6 +49,9 @@ internal static class HeightmapRebuildLookup
             _scratch = (List<Heightmap>)AccessTools.DeclaredField(typeof(Heightmap), "s_tempHmaps")
                 .GetValue(null);
             _owner = harmony.Id;
+            // Stop leaves the transpiler in place; a copy left by an earlier install would hand this
+            // one an already rewritten body, so it is removed first.
+            harmony.Unpatch(Query, Rewrite);
             // Captured before patching. Single below expects Query's info to show the transpiler
             // added by Patch, and TryQuery re-checks these objects on every call.
             _states = Dependencies.Select(PatchManager.ToPatchInfo).ToArray();

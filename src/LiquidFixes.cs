@@ -585,7 +585,9 @@ internal static class LiquidGuard
     private static void GetColliders(Component component, System.Collections.Generic.List<Collider> buffer)
     {
         buffer.Clear();
-        component.GetComponentsInChildren(includeInactive: true, buffer);
+        // A collider on an inactive object reports empty bounds at the world origin, so only active
+        // ones are gathered.
+        component.GetComponentsInChildren(includeInactive: false, buffer);
     }
 
     private static bool TryBuildBounds(System.Collections.Generic.List<Collider> colliders, bool triggerOnly, out Bounds bounds)

@@ -275,6 +275,9 @@ internal static class PieceSnowMaterialOptimization
             _sameValue = CreateReader();
             // The snow property id is read once here and compared against nameId on every write.
             _snowId = (int)Snow.GetValue(null);
+            // Stop leaves the transpiler in place; a copy left by an earlier install would make two
+            // own transpilers, which the Single below rejects, so it is removed first.
+            harmony.Unpatch(Target, Rewrite);
             // Snapshots the patch info of every dependency. Index 0 is Target, which the line
             // below relies on.
             _states = Dependencies.Select(PatchManager.ToPatchInfo).ToArray();
