@@ -489,15 +489,15 @@ namespace BlastedSwimmingTarredBugFix {
         }
 
         private static bool TryReplacePatch(Harmony harmony, MethodInfo original, Patch externalPatch, MethodInfo replacement, HarmonyPatchType patchType, out string failure) {
-            bool unpatchQueued = false;
+            bool externalPatchRemoved = false;
             try {
                 // Unpatch removes by method rather than by Patch, so it is checked that the exact
                 // external patch is really gone before anything is added. If a different Harmony
                 // owner had registered the same method, the check would still find it and the
                 // replacement would be abandoned.
                 harmony.Unpatch(original, externalPatch.PatchMethod);
-                unpatchQueued = FindOwnedPatch(original, patchType, externalPatch.PatchMethod) == null;
-                if (!unpatchQueued) {
+                externalPatchRemoved = FindOwnedPatch(original, patchType, externalPatch.PatchMethod) == null;
+                if (!externalPatchRemoved) {
                     failure = $"the exact external {patchType} could not be removed.";
                     return false;
                 }
@@ -532,7 +532,7 @@ namespace BlastedSwimmingTarredBugFix {
                 // Restoration is attempted only when the external patch was confirmed removed. If
                 // removal never happened, there is nothing to restore and the result counts as
                 // restored.
-                bool restored = !unpatchQueued || TryRestoreExternalPatch(original, externalPatch, patchType);
+                bool restored = !externalPatchRemoved || TryRestoreExternalPatch(original, externalPatch, patchType);
                 failure = $"patch replacement failed ({ex.Message}).";
                 if (!restored) {
                     failure += " The original MagicPlugin patch could not be restored.";
@@ -635,8 +635,7 @@ namespace BlastedSwimmingTarredBugFix {
         /// Returns the first loaded assembly that defines the type, or null when none does.
         /// </summary>
         private static Assembly FindAssemblyWithType(string fullTypeName) {
-            AppDomain domain = AppDomain.CurrentDomain;
-            Assembly[] assemblies = domain.GetAssemblies();
+            Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
             for (int i = 0; i < assemblies.Length; i++) {
                 if (assemblies[i].GetType(fullTypeName, throwOnError: false) != null) {
                     return assemblies[i];
