@@ -46,8 +46,8 @@ internal static class BugRepellentSync {
       RequireField(typeof(SE_Stats), "m_pheromoneFlee", typeof(bool));
       RequireMethod(typeof(SEMan), "GetStatusEffects", typeof(List<StatusEffect>), new Type[0]);
       _characterView = AccessTools.FieldRefAccess<Character, ZNetView>("m_nview");
-      MethodInfo postfix = AccessTools.DeclaredMethod(typeof(BugRepellentSync), "AfterMutation");
-      HarmonyMethod ordinary = new HarmonyMethod(postfix) { priority = Priority.Normal };
+      MethodInfo afterMutation = AccessTools.DeclaredMethod(typeof(BugRepellentSync), "AfterMutation");
+      HarmonyMethod finalizer = new HarmonyMethod(afterMutation) { priority = Priority.Normal };
       MethodInfo[] exposed = new[]{
         RequireMethod(typeof(SEMan), "Update", typeof(void), new[]{typeof(ZDO), typeof(float)}),
         RequireMethod(typeof(SEMan), "AddStatusEffect", typeof(StatusEffect), new[]{typeof(StatusEffect), typeof(bool), typeof(int), typeof(float), typeof(short)}),
@@ -56,7 +56,7 @@ internal static class BugRepellentSync {
         RequireMethod(typeof(SEMan), "RemoveAllStatusEffects", typeof(void), new[]{typeof(bool)}) };
       // A finalizer runs even when the original throws; AfterMutation returns __exception
       // unchanged, so the original exception still propagates.
-      foreach (MethodInfo method in exposed) harmony.Patch(method, finalizer: ordinary);
+      foreach (MethodInfo method in exposed) harmony.Patch(method, finalizer: finalizer);
       harmony.Patch(RequireMethod(typeof(SEMan), "OnDestroy", typeof(void), new Type[0]),
         prefix: new HarmonyMethod(typeof(BugRepellentSync), "BeforeEffectsDestroyed"));
       harmony.Patch(RequireMethod(typeof(Player), "OnDestroy", typeof(void), new Type[0]),

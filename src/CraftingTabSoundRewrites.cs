@@ -30,7 +30,7 @@ internal static class CraftingTabSoundRewrites
     internal static IEnumerable<CodeInstruction> ButtonSound(IEnumerable<CodeInstruction> input)
     {
         var code = input.Select(i => new CodeInstruction(i)).ToList();
-        var sites = code.Where(i => IsCall(i) && i.operand is MethodInfo { DeclaringType: {} t } m2 && t == typeof(UnityEngine.Object) && m2.Name == "Instantiate").ToList();
+        var sites = code.Where(i => IsCall(i) && i.operand is MethodInfo { DeclaringType: {} t } m && t == typeof(UnityEngine.Object) && m.Name == "Instantiate").ToList();
         if (sites.Count != 2) throw new InvalidOperationException("ButtonSfx effect call count changed.");
         for (int n = 0; n < sites.Count; n++)
         {

@@ -185,17 +185,17 @@ namespace BlastedSwimmingTarredBugFix
             bool __runOriginal, out (bool Run, uint Revision, uint CleanPasses) __state)
         {
             __state = default;
-            var scene = ZNet.instance; var zones = ZoneSystem.instance;
+            var net = ZNet.instance; var zones = ZoneSystem.instance;
             var player = Player.m_localPlayer; var manager = ZDOMan.instance;
             if (!_enabled || _checking || !__runOriginal || !ReferenceEquals(__instance, ZNetScene.instance) ||
-                !scene || !zones || manager == null || !player || player.IsTeleporting() || !CanOwnStep())
+                !net || !zones || manager == null || !player || player.IsTeleporting() || !CanOwnStep())
             {
                 Invalidate();
                 return true;
             }
 
-            var center = ZoneSystem.GetZone(scene.GetReferencePosition());
-            var distance = scene.GetSyncedSimulationDistance();
+            var center = ZoneSystem.GetZone(net.GetReferencePosition());
+            var distance = net.GetSyncedSimulationDistance();
             var zoneSize = zones.m_zoneSize;
             var registryVersion = _version.Invoke(___m_instances);
             // Every input must match the last full pass, and the audit deadline must not have
