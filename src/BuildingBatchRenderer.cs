@@ -288,10 +288,10 @@ namespace BlastedSwimmingTarredBugFix
                 GameObject body = BuildingRenderSelection.ActiveBody(__instance);
                 // SetHealthVisual can switch which body object is visible; a changed body means
                 // the merged geometry is stale.
-                if (!ReferenceEquals(body, membership.Item2))
+                if (!ReferenceEquals(body, membership.Owner))
                 {
-                    listener._membership[__instance] = (membership.Item1, body);
-                    listener.InvalidatePiece(membership.Item1, __instance);
+                    listener._membership[__instance] = (membership.Cell, body);
+                    listener.InvalidatePiece(membership.Cell, __instance);
                 }
             }
             listener.FinishEventTimer(start);
@@ -327,7 +327,7 @@ namespace BlastedSwimmingTarredBugFix
                 // Untracked pieces are queued; Track ignores those already tracked or not
                 // trackable.
                 if (listener._membership.TryGetValue(wear, out var membership))
-                    listener.InvalidatePiece(membership.Item1, wear);
+                    listener.InvalidatePiece(membership.Cell, wear);
                 else listener._pending.Enqueue(wear);
             }
         }
@@ -336,8 +336,8 @@ namespace BlastedSwimmingTarredBugFix
             BuildingBatchRenderer listener = _listener;
             if (listener == null || listener._dryOnlyGroups == 0 ||
                 !listener._membership.TryGetValue(__instance, out var membership) ||
-                !membership.Item1.ByPiece.TryGetValue(__instance, out List<BuildingRenderGroup> groups)) return;
-            Cell cell = membership.Item1;
+                !membership.Cell.ByPiece.TryGetValue(__instance, out List<BuildingRenderGroup> groups)) return;
+            Cell cell = membership.Cell;
             long start = listener.StartEventTimer();
             bool changed = false;
             // Walk backwards so RemoveAt keeps earlier indices. The dry check runs once, at the
@@ -358,7 +358,7 @@ namespace BlastedSwimmingTarredBugFix
         private void InvalidatePiece(WearNTear wear)
         {
             long start = StartEventTimer();
-            if (_membership.TryGetValue(wear, out var membership)) InvalidatePiece(membership.Item1, wear);
+            if (_membership.TryGetValue(wear, out var membership)) InvalidatePiece(membership.Cell, wear);
             FinishEventTimer(start);
         }
 
@@ -372,10 +372,10 @@ namespace BlastedSwimmingTarredBugFix
                 // ReferenceEquals skips true nulls, while a destroyed renderer still finds its
                 // entry and fails the Unity null check below, which drops its group.
                 if (ReferenceEquals(renderer, null) || !listener._mergedOwners.TryGetValue(renderer, out var owner)) continue;
-                if (!renderer || !owner.Item2.PropertiesMatch(owner.Item3))
+                if (!renderer || !owner.Group.PropertiesMatch(owner.Source))
                 {
-                    listener.RemoveGroup(owner.Item1, owner.Item2);
-                    listener.ScheduleRebuild(owner.Item1);
+                    listener.RemoveGroup(owner.Cell, owner.Group);
+                    listener.ScheduleRebuild(owner.Cell);
                 }
             }
             listener.FinishEventTimer(start);
@@ -412,7 +412,7 @@ namespace BlastedSwimmingTarredBugFix
             {
                 MeshRenderer source = group.Source(i);
                 // Only entries still owned by this group are removed.
-                if (_mergedOwners.TryGetValue(source, out var owner) && ReferenceEquals(owner.Item2, group))
+                if (_mergedOwners.TryGetValue(source, out var owner) && ReferenceEquals(owner.Group, group))
                     _mergedOwners.Remove(source);
             }
             group.Dispose();
@@ -540,7 +540,7 @@ namespace BlastedSwimmingTarredBugFix
         private void Forget(WearNTear wear)
         {
             if (!_membership.TryGetValue(wear, out var membership)) return;
-            Cell cell = membership.Item1;
+            Cell cell = membership.Cell;
             // Removed from membership and Pieces first, so the rebuild scheduled below no longer
             // includes the destroyed piece.
             _membership.Remove(wear);
@@ -563,7 +563,7 @@ namespace BlastedSwimmingTarredBugFix
         {
             float now = Time.unscaledTime;
             long startTicks = Stopwatch.GetTimestamp();
-            // One fiftieth of a second's worth of Stopwatch ticks, 2 ms, shared by tracking and
+            // One five-hundredth of a second's worth of Stopwatch ticks, 2 ms, shared by tracking and
             // rebuilding.
             long deadline = startTicks + Stopwatch.Frequency / 500;
             bool worked = _pending.Count > 0;
@@ -702,10 +702,9 @@ namespace BlastedSwimmingTarredBugFix
         private void AdvanceBuild(Cell cell, long deadline)
         {
             long start = IsBenchmarking ? Stopwatch.GetTimestamp() : 0;
-            Cell guarded = cell;
             // The enumerator persists across frames, so a cell's build resumes where the last
             // slice stopped.
-            guarded.Rebuild ??= Build(cell).GetEnumerator();
+            cell.Rebuild ??= Build(cell).GetEnumerator();
             bool more;
             // do-while makes at least one step per call even when the deadline has just passed.
             do
@@ -765,11 +764,11 @@ namespace BlastedSwimmingTarredBugFix
                     foreach (MeshRenderer[] stage in unit.Stages)
                         foreach (MeshRenderer one in stage)
                         {
-                            Mesh piece = one.GetComponent<MeshFilter>().sharedMesh;
+                            Mesh mesh = one.GetComponent<MeshFilter>().sharedMesh;
                             // Counted as long, per submesh, so large meshes cannot overflow before
                             // the cap check; the int cast below holds because the total is at most
                             // MaxVertices.
-                            vertices += (long)piece.vertexCount * piece.subMeshCount;
+                            vertices += (long)mesh.vertexCount * mesh.subMeshCount;
                         }
                     if (vertices > MaxVertices) continue;
                     var cohort = new BuildingRenderGroup.Cohort(unit);
