@@ -158,8 +158,8 @@ internal static class HeightmapRebuildLookup
         // The label is added to copies, so the received instructions are left unchanged.
         List<CodeInstruction> code = original.Select(code => new CodeInstruction(code)).ToList();
         LocalBuilder decision = generator.DeclareLocal(typeof(bool));
-        Label original_code = generator.DefineLabel();
-        code[0].labels.Add(original_code);
+        Label originalStart = generator.DefineLabel();
+        code[0].labels.Add(originalStart);
         // Prepends: if TryQuery(point, radius, out decision) returns true, return decision;
         // otherwise branch to the untouched original start.
         code.InsertRange(0, new[]
@@ -169,7 +169,7 @@ internal static class HeightmapRebuildLookup
             new CodeInstruction(OpCodes.Ldloca, decision),
             new CodeInstruction(OpCodes.Call, AccessTools.DeclaredMethod(
                 typeof(HeightmapRebuildLookup), nameof(TryQuery))),
-            new CodeInstruction(OpCodes.Brfalse, original_code),
+            new CodeInstruction(OpCodes.Brfalse, originalStart),
             new CodeInstruction(OpCodes.Ldloc, decision),
             new CodeInstruction(OpCodes.Ret)
         });

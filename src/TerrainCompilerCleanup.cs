@@ -289,18 +289,18 @@ namespace BlastedSwimmingTarredBugFix
                     // later step stops the pass.
                     Rebuilds.Add(keeper.Heightmap); scene.Destroy(spare.Comp.gameObject);
                     if (!SameSession(scene, manager, session)) break;
-                    bool odinRemoved = ReferenceEquals(_view(spare.Comp), spare.View) && spare.View.GetZDO() == null &&
+                    bool removed = ReferenceEquals(_view(spare.Comp), spare.View) && spare.View.GetZDO() == null &&
                         (!liveInstances.TryGetValue(spare.Zdo, out ZNetView live) || !ReferenceEquals(live, spare.View));
                     // Stability is sampled before our own removals below, so only changes made by
                     // Destroy or by other code count against it.
                     unstable = !Stable(ref duplicateVersion, ref registryVersion);
                     // Once the spare is confirmed gone, it is dropped from every set even if the
                     // pass must stop, so no registry keeps a destroyed component.
-                    if (odinRemoved) { _registry.Remove(spare.Comp); _duplicates.Remove(spare.Comp); Registered.Remove(spare.Comp); }
+                    if (removed) { _registry.Remove(spare.Comp); _duplicates.Remove(spare.Comp); Registered.Remove(spare.Comp); }
                     if (unstable) break;
                     // An unconfirmed removal blocks the zone, which keeps its keeper in the
                     // duplicate set.
-                    if (!odinRemoved) { state.Blocked = true; Groups[spare.Group] = state; }
+                    if (!removed) { state.Blocked = true; Groups[spare.Group] = state; }
                     else { duplicateVersion = _duplicates.GetEnumerator(); registryVersion = _registry.GetEnumerator(); }
                 }
                 // Keepers leave the duplicate set only if the spare loop ended without an outside
@@ -506,8 +506,8 @@ namespace BlastedSwimmingTarredBugFix
             if (fields != 4 || destroys != 1 || clears != 1 || orders != 1) throw new InvalidOperationException("Original global terrain duplicate cleanup shape changed.");
             // Both heightmap methods must match their recorded instruction fingerprints before
             // RequestRebuild is allowed to poke a heightmap.
-            if (SnowRebuildOptimization.Fingerprint(PatchProcessor.GetOriginalInstructions(poke)) != "514713BC0E2FF0913FDC7DFBC759C3747E0EA71FF3E343429A66BCC109EB45AA" ||
-                SnowRebuildOptimization.Fingerprint(PatchProcessor.GetOriginalInstructions(Required(typeof(Heightmap), "TrySetPaintOnlyRequest", typeof(bool)))) != "5857E456D196418F588DFC9DC5777604932E91F13323FE3B980CF07E98524DC4")
+            if (SnowRebuildOptimization.Fingerprint(PatchProcessor.GetOriginalInstructions(poke)) != SnowRebuildOptimization.PokeContract ||
+                SnowRebuildOptimization.Fingerprint(PatchProcessor.GetOriginalInstructions(Required(typeof(Heightmap), "TrySetPaintOnlyRequest", typeof(bool)))) != SnowRebuildOptimization.RequestContract)
                 throw new InvalidOperationException("Heightmap rebuild request contract changed.");
         }
 

@@ -240,7 +240,7 @@ internal static class TtlInstanceLookup
         // Destroyed Unity objects convert to false. Distant views never count as occupying a
         // sector.
         if (
-            !(UnityEngine.Object)view
+            !view
         ) { return false; }
         if (view.m_distant) { return false; }
         sector = ZoneSystem.GetZone(view.transform.position);
