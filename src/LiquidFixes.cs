@@ -351,9 +351,9 @@ internal static class LiquidGuard
             SetFloat(CharacterTarLevel, character, NoLiquidLevel);
         }
 
-        float liquidLevel = GetFloat(CharacterWaterLevel, character, NoLiquidLevel);
+        float waterLevel = GetFloat(CharacterWaterLevel, character, NoLiquidLevel);
         float tarLevel = GetFloat(CharacterTarLevel, character, NoLiquidLevel);
-        float maxLevel = Mathf.Max(liquidLevel, tarLevel);
+        float maxLevel = Mathf.Max(waterLevel, tarLevel);
         SetFloat(CharacterLiquidLevel, character, maxLevel);
         SetFloat(CharacterCachedLiquidDepth, character, 0f);
         // Only when both media are cleared is the swim timer raised to at least 1. An unreadable
@@ -394,21 +394,20 @@ internal static class LiquidGuard
             return false;
         }
 
-        if (!TryGetSourceBounds(source, out Bounds waterBounds))
+        if (!TryGetSourceBounds(source, out Bounds sourceBounds))
         {
             // If Unity cannot report bounds reliably, keep the condition on teardown level
             // rejection only. This avoids clearing a real swim level from an unknown source.
             return true;
         }
 
-        Bounds expanded = waterBounds;
+        Bounds expanded = sourceBounds;
         float padding = GetBoundsPadding();
         // Bounds.Expand takes a total size, so padding * 2 grows each side by padding. A padding
         // of 0.5 turns a 10 m box into 11 m.
         expanded.Expand(padding * 2f);
 
-        var targetTransform = target.transform;
-        if (expanded.Contains(targetTransform.position))
+        if (expanded.Contains(target.transform.position))
         {
             return true;
         }
@@ -456,11 +455,10 @@ internal static class LiquidGuard
                 targetBounds: null);
         }
 
-        float padding = ActualOverlapPadding;
         // Each side grows by 0.35, and matching sources are grown by the same amount in
         // AnyHitMatchesCurrentLiquid. Gaps up to 0.7 between target and source still count as
         // overlap.
-        bounds.Expand(padding * 2f);
+        bounds.Expand(ActualOverlapPadding * 2f);
         return AnyHitMatchesCurrentLiquid(
             Physics.OverlapBoxNonAlloc(
                 bounds.center,
@@ -506,8 +504,7 @@ internal static class LiquidGuard
                 return true;
             }
 
-            float padding = ActualOverlapPadding;
-            sourceBounds.Expand(padding * 2f);
+            sourceBounds.Expand(ActualOverlapPadding * 2f);
             if (sourceBounds.Intersects(targetBounds.Value)) return true;
         }
 

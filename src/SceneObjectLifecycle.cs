@@ -118,17 +118,17 @@ namespace BlastedSwimmingTarredBugFix
 
             var view = entry.View;
             var viewZdo = view is null ? null : view.GetZDO();
-            var rebound = ReferenceEquals(viewZdo, zdo);
+            var stillBound = ReferenceEquals(viewZdo, zdo);
             // The GameObject is destroyed only when the view is unbound or still bound to this
             // ZDO, never when it serves another ZDO.
-            var viewObject = destroyView && view && (viewZdo == null | rebound) ? view.gameObject : null;
+            var viewObject = destroyView && view && (viewZdo == null | stillBound) ? view.gameObject : null;
             // Only a non-persistent ZDO owned locally is destroyed. All others are only
             // unregistered.
             var destroyZdo = !zdo.Persistent && zdo.IsOwner();
             if (destroyZdo) manager.DestroyZDO(zdo);
             if (viewObject) Object.Destroy(viewObject);
             // Unbinds the view so it no longer refers to the removed ZDO.
-            if (rebound) _viewZdo.Invoke(view) = null;
+            if (stillBound) _viewZdo.Invoke(view) = null;
             zdo.Created = destroyZdo;
             instances.Remove(zdo);
             return true;

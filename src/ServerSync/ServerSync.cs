@@ -49,8 +49,7 @@ internal class SyncedConfigEntry<T> : OwnConfigEntryBase
 		// While nothing is held aside, the value is written straight to the config entry. Once a
 		// local base value exists, new local values replace it and the live setting is not
 		// touched.
-		bool hasNoValue = LocalBaseValue == null;
-		if (hasNoValue)
+		if (LocalBaseValue == null)
 		{
 			Value = value; // ignore low level update check once on first time the local value get assigned
 		}
