@@ -394,24 +394,24 @@ namespace BlastedSwimmingTarredBugFix
 
             // Vertices are baked relative to the batch center, and the body is then placed at that
             // center. This keeps stored coordinates small while the world position stays the same.
-            Matrix4x4 localToWorld = Matrix4x4.Translate(-bounds.center);
+            Matrix4x4 worldToLocal = Matrix4x4.Translate(-bounds.center);
             var combine = new CombineInstance[inputs.Count];
             int vertices = 0;
-            long triangles = 0;
+            long indices = 0;
             for (int i = 0; i < inputs.Count; i++)
             {
                 var (source, subMesh) = inputs[i];
                 SourceSlot slot = _sources[source];
                 // checked makes a vertex-count overflow throw instead of wrapping past the UInt32
-                // decision below. triangles sums index counts to match GetIndexCount on the
+                // decision below. indices sums index counts to match GetIndexCount on the
                 // result.
                 vertices = checked(vertices + slot.Mesh.vertexCount);
-                triangles += slot.Mesh.GetIndexCount(subMesh);
+                indices += slot.Mesh.GetIndexCount(subMesh);
                 combine[i] = new CombineInstance
                 {
                     mesh = slot.Mesh,
                     subMeshIndex = subMesh,
-                    transform = localToWorld * slot.World
+                    transform = worldToLocal * slot.World
                 };
             }
 
@@ -442,7 +442,7 @@ namespace BlastedSwimmingTarredBugFix
             // indices.
             if (mesh.vertexCount == 0 || mesh.vertexCount > vertices ||
                 mesh.subMeshCount != 1 ||
-                mesh.GetIndexCount(0) != (ulong)triangles)
+                mesh.GetIndexCount(0) != (ulong)indices)
             {
                 throw new InvalidOperationException(
                     "Combined building mesh is incomplete.");
@@ -515,17 +515,17 @@ namespace BlastedSwimmingTarredBugFix
                 return false;
             }
 
-            WearNTear parent = null;
+            WearNTear previousPiece = null;
             foreach (BuildingRenderSelection.Unit unit in units)
             {
                 // Consecutive units of the same piece skip repeating the tracking and dry checks.
                 if (!unit.Piece || !unit.Piece.isActiveAndEnabled ||
-                    unit.Piece != parent && (!selection.CanTrack(unit.Piece, scene) ||
+                    unit.Piece != previousPiece && (!selection.CanTrack(unit.Piece, scene) ||
                     RequiresDryIntact && !BuildingRenderSelection.IsDryIntact(unit.Piece)))
                 {
                     return false;
                 }
-                parent = unit.Piece;
+                previousPiece = unit.Piece;
 
                 GameObject body = BuildingRenderSelection.ActiveBody(unit.Piece);
                 if (!body || !body.transform.IsChildOf(unit.Piece.transform))
@@ -1167,8 +1167,8 @@ namespace BlastedSwimmingTarredBugFix
                 }
 
                 var lod = new OriginalLod(units[u]);
-                LOD[] after = units[u].LayoutWithEmptySlots;
-                if (after != null && !OriginalLod.SameLayout(after, lod.Levels))
+                LOD[] recordedLayout = units[u].LayoutWithEmptySlots;
+                if (recordedLayout != null && !OriginalLod.SameLayout(recordedLayout, lod.Levels))
                 {
                     throw new ArgumentException(
                         "Building LOD slots changed during selection.");
@@ -1216,7 +1216,7 @@ namespace BlastedSwimmingTarredBugFix
                         Renderer source = renderers[s];
                         // A true null slot is allowed only when the layout was recorded with empty
                         // slots. A destroyed renderer still throws.
-                        if (source is null && after != null)
+                        if (source is null && recordedLayout != null)
                         {
                             continue;
                         }

@@ -64,7 +64,7 @@ namespace BlastedSwimmingTarredBugFix
         /// </summary>
         private readonly List<Component> _components = new();
         private readonly List<LODGroup> _lods = new();
-        private readonly List<(LOD[] Levels, bool AllRenderersEmpty)> _levels = new();
+        private readonly List<(LOD[] Levels, bool HasEmptySlots)> _levels = new();
         private readonly HashSet<Renderer> _members = new();
         private readonly HashSet<Renderer> _sharedMembers = new();
         private readonly List<MeshRenderer> _renderers = new();
@@ -254,15 +254,15 @@ namespace BlastedSwimmingTarredBugFix
             foreach (var lod in _lods)
             {
                 var levels = lod.GetLODs();
-                var emptyLevel = false;
+                var hasEmptySlots = false;
                 foreach (var level in levels)
                     foreach (var r in level.renderers)
                     {
-                        if (!r) emptyLevel = true;
+                        if (!r) hasEmptySlots = true;
                         else if (!_members.Add(r)) _sharedMembers.Add(r);
                     }
                 // _levels stays index-aligned with _lods, which the loop below relies on.
-                _levels.Add((levels, emptyLevel));
+                _levels.Add((levels, hasEmptySlots));
             }
 
             // Units added by earlier pieces sit below initial and are never inspected or removed.
@@ -272,33 +272,33 @@ namespace BlastedSwimmingTarredBugFix
             // worn noise of woodwall and black marble pieces.
             var verifiedEmptySlots = false;
             var scenePrefabHash = wear.GetComponent<ZNetView>().GetZDO().GetPrefab();
-            var nativeClone = scene && (scenePrefabHash == IronStackHash || scenePrefabHash == StoneFenceHash)
+            var staticBodyPrefab = scene && (scenePrefabHash == IronStackHash || scenePrefabHash == StoneFenceHash)
                 ? scene.GetPrefab(scenePrefabHash) : null;
             // Set only while the worn model is displayed and is a different object from the new
             // model.
-            var currentWoodWall = scene && body == wear.m_worn && body != wear.m_new &&
+            var wornNoisePrefab = scene && body == wear.m_worn && body != wear.m_new &&
                 (scenePrefabHash == WoodWallHash || scenePrefabHash == BlackMarbleHash)
                 ? scene.GetPrefab(scenePrefabHash) : null;
             for (var n = 0; n < _lods.Count; n++)
             {
                 // Inactive LOD groups are skipped; only this LOD is rejected, not the whole model.
                 if (!_lods[n].gameObject.activeInHierarchy) continue;
-                var (levels, allEmpty) = _levels[n];
+                var (levels, hasEmptySlots) = _levels[n];
                 var lod = _lods[n];
                 GameObject lodPrefab = null;
                 var fullPoleLod = false;
                 // The prefab is consulted only for groups with null slots, or for the long pole's
                 // single-level LOD on the piece root.
-                if (scene && (allEmpty ||
+                if (scene && (hasEmptySlots ||
                     (levels.Length == 1 && lod.gameObject == wear.gameObject)))
                 {
                     fullPoleLod = scenePrefabHash == LongPoleHash && levels.Length == 1 &&
-                        lod.gameObject == wear.gameObject && !allEmpty;
-                    if (allEmpty || fullPoleLod)
+                        lod.gameObject == wear.gameObject && !hasEmptySlots;
+                    if (hasEmptySlots || fullPoleLod)
                         lodPrefab = scene.GetPrefab(scenePrefabHash);
                 }
                 var canonicalLevels = lodPrefab ? MatchingPrefabSlots(wear, lod, levels, lodPrefab) : null;
-                if (allEmpty && canonicalLevels == null)
+                if (hasEmptySlots && canonicalLevels == null)
                 {
                     // An empty slot the prefab does not prove stays native, and the piece
                     // then skips the non-LOD fallback.
@@ -313,20 +313,19 @@ namespace BlastedSwimmingTarredBugFix
                     lodPrefab.name == LongPole ? GetPoleBodyMaterial(wear, levels[0], lodPrefab, canonicalLevels[0]) : null;
                 // Requires exactly two single-renderer levels whose slots match the stone fence
                 // prefab before the named body material is checked.
-                var stoneFenceShell = nativeClone && nativeClone.name == "stone_fence" &&
+                var staticBodyMaterial = staticBodyPrefab && staticBodyPrefab.name == "stone_fence" &&
                     levels.Length == 2 && levels[0].renderers.Length == 1 &&
                     levels[1].renderers.Length == 1 && levels[0].renderers[0] is MeshRenderer stoneCurrent &&
-                    MatchingPrefabSlots(wear, lod, levels, nativeClone) != null
-                    ? OriginalBodyMaterial(wear, stoneCurrent, nativeClone,
+                    MatchingPrefabSlots(wear, lod, levels, staticBodyPrefab) != null
+                    ? OriginalBodyMaterial(wear, stoneCurrent, staticBodyPrefab,
                         "stone_hgih", "default", "stonefence_mat") : null;
-                var staticBodyMaterial = stoneFenceShell;
-                var wornNoise = currentWoodWall
-                    ? OriginalWornNoise(wear, body.transform, lod, levels, currentWoodWall) : 0f;
-                // The allEmpty argument becomes CollectLod's verifiedEmptySlots; it is true here
+                var wornNoise = wornNoisePrefab
+                    ? OriginalWornNoise(wear, body.transform, lod, levels, wornNoisePrefab) : 0f;
+                // The hasEmptySlots argument becomes CollectLod's verifiedEmptySlots; it is true here
                 // only when the group has null slots and MatchingPrefabSlots proved them against
                 // the prefab.
                 var blocker = CollectLod(wear, body.transform, lod, levels, units,
-                    unavailablePanels, waitingDry, allEmpty, poleMaterial, staticBodyMaterial, wornNoise);
+                    unavailablePanels, waitingDry, hasEmptySlots, poleMaterial, staticBodyMaterial, wornNoise);
                 first ??= blocker;
             }
 
@@ -344,8 +343,8 @@ namespace BlastedSwimmingTarredBugFix
                 if (_members.Contains(r)) continue;
                 // Iron stack renderers outside LOD groups are checked against the prefab's named
                 // body material.
-                var staticBodyMaterial = nativeClone && nativeClone.name == "bar_iron_stack"
-                    ? OriginalBodyMaterial(wear, r, nativeClone, "pile", "bar_gold_stack", "iron")
+                var staticBodyMaterial = staticBodyPrefab && staticBodyPrefab.name == "bar_iron_stack"
+                    ? OriginalBodyMaterial(wear, r, staticBodyPrefab, "pile", "bar_gold_stack", "iron")
                     : null;
                 var blocker = PanelBlocker(wear, body.transform, r, unavailablePanels,
                     out var usesColorVariation, true, null, staticBodyMaterial);
@@ -381,13 +380,13 @@ namespace BlastedSwimmingTarredBugFix
             // A wet or snowy piece stops here unless it is a roof corner and the caller supplied
             // waitingDry; the corner is still checked in full before it is queued.
             if (!dryIntact && !(roofCorner && waitingDry is not null)) return;
-            var mesh = longPole ? LongPole : roofCorner ? "wood_roof_icorner_67" :
+            var prefabName = longPole ? LongPole : roofCorner ? "wood_roof_icorner_67" :
                 hash == RoofWallHash ? "wood_wall_roof" : "wood_wall_roof_45";
             var bodyMesh = longPole ? null : roofCorner ? "Cube_Cube_Material" :
                 hash == RoofWallHash ? "wood_wall_roof_new" : "wood_wall_roof_45_new";
             // The unit count is measured from initial, so only this piece's units count: eight for
             // a roof corner, one otherwise.
-            if (prefab.name != mesh || units.Count - initial != (roofCorner ? 8 : 1)) return;
+            if (prefab.name != prefabName || units.Count - initial != (roofCorner ? 8 : 1)) return;
             for (var n = initial; n < units.Count; n++)
             {
                 var unit = units[n];
@@ -598,9 +597,9 @@ namespace BlastedSwimmingTarredBugFix
         {
             // Both sides need new, worn and snow objects, with worn and broken the same object,
             // and exactly five near renderers.
-            if (!prefab.TryGetComponent(out WearNTear clone) || !wear.m_new || !clone.m_new ||
-                !wear.m_worn || wear.m_worn != wear.m_broken || !clone.m_worn ||
-                clone.m_worn != clone.m_broken || !wear.m_snow || !clone.m_snow ||
+            if (!prefab.TryGetComponent(out WearNTear prefabWear) || !wear.m_new || !prefabWear.m_new ||
+                !wear.m_worn || wear.m_worn != wear.m_broken || !prefabWear.m_worn ||
+                prefabWear.m_worn != prefabWear.m_broken || !wear.m_snow || !prefabWear.m_snow ||
                 live.renderers.Length != 5)
                 return null;
             Material material = null;
@@ -613,13 +612,13 @@ namespace BlastedSwimmingTarredBugFix
                 var template = canonical.renderers[n];
                 // The snow shell is matched first; members under the worn model count as the worn
                 // logs, and all others must be body logs.
-                if (member == wear.m_snow && template == clone.m_snow) snow++;
+                if (member == wear.m_snow && template == prefabWear.m_snow) snow++;
                 else if (member.transform.IsChildOf(wear.m_worn.transform) &&
-                    template.transform.IsChildOf(clone.m_worn.transform)) tarred++;
+                    template.transform.IsChildOf(prefabWear.m_worn.transform)) tarred++;
                 else
                 {
                     if (!member.transform.IsChildOf(wear.m_new.transform) ||
-                        !template.transform.IsChildOf(clone.m_new.transform) ||
+                        !template.transform.IsChildOf(prefabWear.m_new.transform) ||
                         !member.TryGetComponent(out MeshFilter liveMesh) ||
                         !template.TryGetComponent(out MeshFilter templateMesh) ||
                         liveMesh.sharedMesh != templateMesh.sharedMesh || !liveMesh.sharedMesh)
@@ -668,15 +667,15 @@ namespace BlastedSwimmingTarredBugFix
                 foreach (var renderer in stage.renderers)
                     if (renderer && !IsNativeOnly(wear, body, renderer))
                     {
-                        if (renderer is not MeshRenderer mesh ||
-                            !mesh.TryGetComponent(out MeshFilter filter) || !filter.sharedMesh ||
-                            filter.sharedMesh.subMeshCount != 1 || !mesh.sharedMaterial)
+                        if (renderer is not MeshRenderer meshRenderer ||
+                            !meshRenderer.TryGetComponent(out MeshFilter filter) || !filter.sharedMesh ||
+                            filter.sharedMesh.subMeshCount != 1 || !meshRenderer.sharedMaterial)
                             return 0f;
-                        var material = mesh.sharedMaterial.name;
-                        if ((blackMarble ? material != "blackmarble_worn" :
-                            material != "woodwall_worn" && material != "woodwall_worn_lowlod") ||
-                            !OriginalBodyMaterial(wear, mesh, prefab, null,
-                                filter.sharedMesh.name, material)) return 0f;
+                        var materialName = meshRenderer.sharedMaterial.name;
+                        if ((blackMarble ? materialName != "blackmarble_worn" :
+                            materialName != "woodwall_worn" && materialName != "woodwall_worn_lowlod") ||
+                            !OriginalBodyMaterial(wear, meshRenderer, prefab, null,
+                                filter.sharedMesh.name, materialName)) return 0f;
                     }
             return blackMarble ? 1.5f : 1.25f;
         }
