@@ -182,7 +182,7 @@ internal static class ZNetSceneRemoveObjectsPatch
                 }
             }
 
-            ZDOMan zDOMan = ZDOMan.instance;
+            ZDOMan manager = ZDOMan.instance;
             foreach (ZDO zdo in RemovalBuffer)
             {
                 ___m_instances.TryGetValue(zdo, out ZNetView view);
@@ -207,9 +207,9 @@ internal static class ZNetSceneRemoveObjectsPatch
 
                 // Only non-persistent ZDOs owned by this peer are destroyed in ZDOMan. Other ZDOs
                 // only leave the scene.
-                if (zDOMan is not null && !zdo.Persistent && zdo.IsOwner())
+                if (manager is not null && !zdo.Persistent && zdo.IsOwner())
                 {
-                    zDOMan.DestroyZDO(zdo);
+                    manager.DestroyZDO(zdo);
                 }
 
                 zdo.Created = false;

@@ -51,8 +51,8 @@ internal static class LiquidStateModule
         {
             // A failure partway through can leave earlier classes patched, so everything is
             // unpatched rather than just the class that threw.
-            bool rolled_back = LiquidStuckFixPlugin.TryUnpatch(harmony, "Liquid state compatibility rollback");
-            if (rolled_back)
+            bool rolledBack = LiquidStuckFixPlugin.TryUnpatch(harmony, "Liquid state compatibility rollback");
+            if (rolledBack)
             {
                 LiquidStuckFixPlugin.Log.LogWarning($"Liquid state compatibility could not be installed and was rolled back: {ex.Message}");
             }
@@ -63,7 +63,7 @@ internal static class LiquidStateModule
 
             // If the rollback is incomplete, the module counts as installed so that a later
             // Uninstall tries again.
-            _installed = !rolled_back;
+            _installed = !rolledBack;
             return false;
         }
     }
